@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace Quasalia.Komado.KomadoEngine
+{
+    /// <summary>圧縮されたイメージを伸展するクラスです。</summary>
+    internal class ImageDecompressor
+    {
+        /// <summary>
+        /// コーデックと圧縮データの領域とサイズを与えて、イメージオブジェクトを返します
+        /// </summary>
+        public unsafe Image Decompress(komado.CodecType codec, byte* pData, int nSize)
+        {
+            byte[] imageBytes = new byte[nSize];
+            MemoryStream ms = null;
+            unsafe
+            {
+                IntPtr ptr = new IntPtr(pData);
+                System.Runtime.InteropServices.Marshal.Copy(ptr, imageBytes, 0, nSize);
+            }
+
+            try
+            {
+                ms = new MemoryStream(imageBytes);
+                return (Image.FromStream(ms));
+            }
+            finally
+            {
+                if (null != ms)
+                    ms.Dispose();
+                imageBytes = null;
+            }
+        }
+    }
+}

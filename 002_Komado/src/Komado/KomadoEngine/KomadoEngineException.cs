@@ -1,0 +1,11 @@
+using System;
+
+namespace Quasalia.Komado.KomadoEngine
+{
+    public class KomadoEngineException : ApplicationException
+    {
+        public KomadoEngineException()
+        {
+        }
+    }
+}

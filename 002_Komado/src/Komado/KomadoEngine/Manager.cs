@@ -1,0 +1,120 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.Net;
+using System.Net.Sockets;
+using Quasalia.Komado.KomadoCore;
+
+namespace Quasalia.Komado.KomadoEngine
+{
+	/// <summary>エンジンを管理するクラスです。。</summary>
+    public class Manager
+    {
+		//========================================================
+		/// <summary>イベント</summary>
+		//========================================================
+		public delegate void ThreadExceptionHandler( string message );
+        public  static event ThreadExceptionHandler ThreadExceptionEvent;
+
+        public static void FireThreadException(string message)
+        {
+            raise_ThreadExceptionEvent(message);
+        }
+        //--------------------------------------------------------
+
+		//========================================================
+		/// <summary>コンストラクタ・デストラクタ</summary>
+		//========================================================
+        private Manager()
+        {
+        }
+
+        [DllImport("ws2_32.dll")]
+        private static extern int WSACleanup();
+
+        static public void Terminate() { WSACleanup(); }
+
+        static public IDisplayManager MakeDisplayManager()
+        {
+            IDisplayManager displayManager = new DisplayEnumerator();
+            return (displayManager);
+        }
+
+        static public IAntennaSender MakeKomadoSender(NetworkKind k, IPEndPoint ep, Guid uuid, int nMaxClients)
+        {
+            IAntennaSender senderEngine = null;
+            switch (k)
+            {
+                case NetworkKind.TcpServer:
+                    senderEngine = new DisplayServerSender( ep, CreateSignature(uuid), nMaxClients);
+                    break;
+                case NetworkKind.TcpClient:
+                    senderEngine = new DisplayClientSender( ep.Address.ToString(), ep.Port, CreateSignature( uuid ) );
+                    break;
+            }
+
+            return (senderEngine);
+        }
+
+        public static IAntennaReceiver MakeKomadoReceiver(NetworkKind k, IPEndPoint ep, Guid uuid )
+        {
+            IAntennaReceiver receiverEngine = null;
+            switch (k)
+            {
+                case NetworkKind.TcpServer:
+                    receiverEngine = new DisplayServerReceiver(ep, CreateSignature(uuid));
+                    break;
+                case NetworkKind.TcpClient:
+                    receiverEngine = new DisplayClientReceiver(ep.Address.ToString(), ep.Port, CreateSignature(uuid));
+                    break;
+            }
+            return (receiverEngine);
+        }
+
+        static public IBeacon MakeSenderBeacon(int port, Guid uuid)
+        {
+            IBeacon beacon;
+            beacon = new BeaconSender(port, CreateSignature(uuid));
+            return (beacon);
+        }
+
+        static public IBeacon MakeReceiverBeacon(int port, Guid uuid)
+        {
+            IBeacon beacon;
+            beacon = new BeaconReceiver(port, CreateSignature(uuid));
+            return (beacon);
+        }
+
+
+        static private Signature CreateSignature(Guid uuid)
+        {
+            if( uuid.Equals( Guid.Empty ) )
+                throw new KomadoEngineException();
+
+            string ver;
+            ver = ResourceLoader.GetInstance().GetString("KOMADO_COMMUNICATIONS_VERSION");
+            string[] splitVer = ver.Split('.');
+            Signature sig;
+            int nMajor = 0;
+            int nMinor = 0;
+            nMajor = int.Parse(splitVer[0]);
+            nMinor = int.Parse( splitVer[1] );
+
+            sig = new Signature( uuid, nMajor, nMinor ); 
+            return( sig );
+        }
+		//--------------------------------------------------------   
+
+		//========================================================
+		/// <summary>privateメソッド</summary>
+		//========================================================
+        static protected void raise_ThreadExceptionEvent( string value0 )
+        {
+            ThreadExceptionHandler eventHandler = null;
+            eventHandler = ThreadExceptionEvent;
+            if( null != eventHandler )
+                eventHandler(value0);
+        }
+		//--------------------------------------------------------
+    }
+}

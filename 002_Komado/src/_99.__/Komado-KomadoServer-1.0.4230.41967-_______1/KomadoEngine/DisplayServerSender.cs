@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using Quasalia.Komado.KomadoCore;
+using System.Net;
+using komado;
+
+namespace Quasalia.Komado.KomadoEngine
+{
+    unsafe partial class DisplayServerSender : IAntennaSender, ISenderServerEventReceiver, IDisposable
+    {
+        KomadoCallbackHandler m_callback;
+        int m_nMaxClients;
+        WrapSenderServerListener* m_pListener;
+        KmdSenderServer* m_pSenderServer;
+        SenderImplement m_senderImpl;
+        IPEndPoint m_ep;
+
+        public virtual bool IsRunning()
+        {
+            bool success = m_senderImpl.IsRunning();
+            return success;
+        }
+
+        public virtual Display SelectedDisplay
+        {
+            get
+            {
+                Display display = m_senderImpl.Display;
+                return display;
+            }
+            set
+            {
+                m_senderImpl.Display = (value);
+                raise_CallbackEvent(true, CallbackCause.DispSelected, "対象ディスプレイ変更");
+            }
+        }
+        
+        public virtual int Quality
+        {
+            get
+            {
+                int quality = m_senderImpl.Quality;
+                return quality;
+            }
+            set
+            {
+                m_senderImpl.Quality = value;
+            }
+        }
+
+        public virtual bool OnCommand(ISenderArguments* pCommand)
+        {
+            bool retval = m_senderImpl.OnCommand(pCommand);
+            return retval;
+        }
+
+        public virtual bool OnTcpServerAccept(sockaddr_in* addr)
+        {
+            m_senderImpl.SetRunningMode(true);
+            raise_CallbackEvent(true, CallbackCause.ConnectDone, "接続完了");
+            return true;
+        }
+
+        public virtual void OnTcpServerPeerClose()
+        {
+            raise_CallbackEvent(true, CallbackCause.DisconnectDone, "切断完了");
+            m_senderImpl.SetRunningMode(false);
+        }
+
+        public virtual event KomadoCallbackHandler CallbackEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(
+                System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                m_callback = (KomadoCallbackHandler)Delegate.Combine(m_callback, value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(
+                System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                m_callback = (KomadoCallbackHandler)Delegate.Remove(m_callback, value);
+            }
+        }
+
+        protected virtual void Dispose(bool b)
+        {
+            if (b)
+            {
+                destruct_Native();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace Quasalia.Komado.KomadoEngine
+{
+    public enum NetworkKind
+    {
+        TcpServer,
+        TcpClient
+    }
+}

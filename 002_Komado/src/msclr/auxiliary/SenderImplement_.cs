@@ -1,0 +1,139 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using Quasalia.Komado.KomadoCore;
+
+namespace Quasalia.Komado.KomadoEngine
+{
+
+	internal class SenderImplement : IDisposable
+	{
+		private DesktopPhotographer m_photographer;
+		private ImageCompressor m_pCompressor;
+
+		private Display m_captureDisplay;
+
+		private readonly Utils.InterlockedFlag m_running;
+
+		private Signature signature;
+
+		public SenderImplement(Signature sign)
+		{
+			m_running = new Utils.InterlockedFlag();
+			this.signature = sign;
+			m_photographer = new DesktopPhotographer();
+			m_pCompressor = new ImageCompressor();
+		}
+
+		private void this_Dispose()
+		{
+			IDisposable disposable;
+			IDisposable iDisposable = (IDisposable)m_photographer;
+			if (iDisposable != null)
+			{
+				iDisposable.Dispose();
+			}
+			disposable = m_pCompressor as IDisposable;
+			if(disposable != null)
+			{
+				disposable.Dispose();
+			}
+		}
+
+		public virtual Display Display
+		{
+			get
+			{
+				return m_photographer.TargetDisplay;
+			}
+
+			set
+			{
+				m_photographer.TargetDisplay = value;
+			}
+		}
+
+        public virtual bool IsRunning()
+		{
+            return m_running.Test();
+		}
+
+        public virtual void SetRunningMode(bool b)
+		{
+            m_running.Set(b);
+		}
+
+		public virtual int Quality
+		{
+			get
+			{
+				return m_pCompressor.Quality;
+			}
+			set
+			{
+				m_pCompressor.Quality = value;
+			}
+		}
+
+		private unsafe void FillCommonHeader(komado.HeaderCommon* common, uint ulHeaderSize, uint ulDataKind)
+		{
+			byte[] uuid = null;
+			uuid = Util.Byte(signature.Uuid);
+			common->signature1 = 1802331203; //"kmdC"
+			common->headerSize = ulHeaderSize;
+			common->version = signature.MajorVersion * 100 + signature.MinorVersion;
+			IntPtr dst = new IntPtr(common->uuid);
+			Marshal.Copy(uuid, 0, dst, 16);
+			common->dataKind = ulDataKind;
+		}
+
+		private unsafe void FillHostImageHeader(komado.ImageTransferHeader* header, Display display, komado.CodecType codecType, Rectangle rect, int nDataSize)
+		{
+			FillCommonHeader((komado.HeaderCommon*)header, 72u, 1768776039u);
+			header->sequence = 0;
+			header->encodeType = (uint)(codecType);
+			if (rect.Equals(Rectangle.Empty))  //Nullだった場合は,画面サイズになるように設定する.
+			{
+				header->left = 0;
+				header->top = 0;
+				header->right = 0;
+				header->bottom = 0;
+				header->headerByteSize = 32;
+				header->dataByteSize = 0;
+			}
+			else{
+				header->left = rect.Left;
+				header->top = rect.Top;
+				header->right = rect.Right;
+				header->bottom = rect.Bottom;
+				header->headerByteSize = 32;
+				header->dataByteSize = (uint)(nDataSize);
+			}
+			header->offsetWidth = display.CurrentResolution.Rect.Width;
+			header->offsetHeight = display.CurrentResolution.Rect.Height;
+		}
+
+		private unsafe void FillHostErrorHeader(komado.ErrorHeader* header, uint error1, uint error2)
+		{
+			FillCommonHeader((komado.HeaderCommon*)header, 40u, 1701999215u);
+			header->errorCode1 = error1;
+			header->errorCode2 = error2;
+		}
+
+		protected virtual void Dispose(bool b)
+		{
+			if(b)
+			{
+				this_Dispose();
+			}
+			
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+	}
+}
