@@ -41,5 +41,13 @@ namespace Quasalia.Komado.KomadoEngine
 		}
 
 		private IDictionary<Size,Size> supportDisplaySizes;
+
+		/// <summary>The XGA family of display sizes, each as itself.</summary>
+		private static readonly IDictionary<Size,Size> XGA_SIZES = new Dictionary<Size,Size>
+		{
+			{ new Size(1024, 768), new Size(1024, 768) },
+			{ new Size(1280, 1024), new Size(1280, 1024) },
+			{ new Size(1600, 1200), new Size(1600, 1200) },
+		};
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Drawing.Imaging;
 using Quasalia.Komado.KomadoCore;
 
@@ -30,6 +31,20 @@ namespace Quasalia.Komado.KomadoEngine
 			{
 				disposable.Dispose();
 			}
+		}
+
+		public unsafe void Require(Rectangle rect, CodecKind codec)
+		{
+			m_pKmdReceiver->SendCommand(new GetCommand(signature.Uuid, rect, codec).ToBytes());
+		}
+
+		public unsafe DecompressedImage Decompress(komado.IReceiverArguments* packet)
+		{
+			IKmdTcpImagePacket header = packet->Header;
+			Image image = m_imageDecompressor.Decompress((komado.CodecType)header.EncodeType, packet->data, (int)header.ImageSize);
+			return new DecompressedImage(image,
+				Rectangle.FromLTRB(header.Left, header.Top, header.Right, header.Bottom),
+				new Rectangle(0, 0, header.OffsetWidth, header.OffsetHeight));
 		}
 
         //接続状況を保持するbool。

@@ -76,10 +76,57 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 		}
 
+		/// <summary>
+		/// Answers a GET with the image of the requested area, or with an error when no display is selected or the capture fails.
+		/// </summary>
+		public unsafe bool OnCommand(komado.ISenderArguments* pCommand)
+		{
+			Display display = Display;
+			CaptureImage capture = null;
+			try
+			{
+				if (display != null)
+				{
+					capture = m_photographer.Capture(pCommand->rect);
+				}
+			}
+			catch (Exception)
+			{
+				capture = null;
+			}
+
+			if (capture == null)
+			{
+				komado.ErrorHeader error;
+				FillHostErrorHeader(&error, 1u, 0u);
+				pCommand->Reply((komado.HeaderCommon*)&error, sizeof(komado.ErrorHeader));
+				return true;
+			}
+
+			using (capture)
+			using (CompressedImage compressed = m_pCompressor.Convert(capture.Image, pCommand->codec))
+			{
+				int nSize = sizeof(komado.ImageTransferHeader) + compressed.Size;
+				IntPtr buffer = Marshal.AllocHGlobal(nSize);
+				try
+				{
+					komado.ImageTransferHeader* header = (komado.ImageTransferHeader*)buffer;
+					FillHostImageHeader(header, display, compressed.CodecKind, capture.ClipRect, compressed.Size);
+					compressed.Copy((byte*)(header + 1), compressed.Size);
+					pCommand->Reply((komado.HeaderCommon*)header, nSize);
+				}
+				finally
+				{
+					Marshal.FreeHGlobal(buffer);
+				}
+			}
+			return true;
+		}
+
 		private unsafe void FillCommonHeader(komado.HeaderCommon* common, uint ulHeaderSize, uint ulDataKind)
 		{
 			byte[] uuid = null;
-			uuid = Util.Byte(signature.Uuid);
+			uuid = UuidUtility.Uuid2Array(signature.Uuid);
 			common->signature1 = 1802331203; //"kmdC"
 			common->headerSize = ulHeaderSize;
 			common->version = signature.MajorVersion * 100 + signature.MinorVersion;

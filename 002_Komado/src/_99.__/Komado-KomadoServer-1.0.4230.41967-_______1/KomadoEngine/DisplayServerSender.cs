@@ -31,7 +31,7 @@ namespace Quasalia.Komado.KomadoEngine
             set
             {
                 m_senderImpl.Display = (value);
-                raise_CallbackEvent(true, CallbackCause.DispSelected, "対象ディスプレイ変更");
+                raise_CallbackEvent(true, CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
             }
         }
         
@@ -57,13 +57,13 @@ namespace Quasalia.Komado.KomadoEngine
         public virtual bool OnTcpServerAccept(sockaddr_in* addr)
         {
             m_senderImpl.SetRunningMode(true);
-            raise_CallbackEvent(true, CallbackCause.ConnectDone, "接続完了");
+            raise_CallbackEvent(true, CallbackCause.CONNECT, "接続完了");
             return true;
         }
 
         public virtual void OnTcpServerPeerClose()
         {
-            raise_CallbackEvent(true, CallbackCause.DisconnectDone, "切断完了");
+            raise_CallbackEvent(true, CallbackCause.PEER_CLOSE, "切断完了");
             m_senderImpl.SetRunningMode(false);
         }
 
