@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Quasalia.Komado.KomadoCore;
@@ -64,6 +69,52 @@ namespace Komado.Tests
                 inbox.Add(new Received { Image = new Bitmap(image), Renewal = renewal, Screen = screen });
             return inbox;
         }
+    }
+
+    /// <summary>A test-side TCP peer that speaks the wire format.</summary>
+    sealed class RawPeer : IDisposable
+    {
+        readonly TcpClient client = new TcpClient();
+        readonly NetworkStream stream;
+
+        public RawPeer(int port)
+        {
+            for (int tries = 20; ; Thread.Sleep(100)) // a listener may start just after the event that tells of it
+            {
+                try { client.Connect(IPAddress.Loopback, port); break; }
+                catch (SocketException) { if (--tries == 0) throw; }
+            }
+            stream = client.GetStream();
+            stream.ReadTimeout = 10000;
+        }
+
+        public void Write(string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        public byte[] Read(int size)
+        {
+            var buffer = new byte[size];
+            for (int pos = 0, n; pos < size; pos += n)
+                if ((n = stream.Read(buffer, pos, size - pos)) == 0) throw new EndOfStreamException();
+            return buffer;
+        }
+
+        /// <summary>One answer: its header, and the image data read past.</summary>
+        public KmdBase ReadAnswer()
+        {
+            var common = Read(32);
+            var header = common.Concat(Read((int)KmdBase.FromStream(new MemoryStream(common)).HeaderSize - 32)).ToArray();
+            var packet = KmdTcpPacketMaker.FromStream(new MemoryStream(header));
+            if (packet is IKmdTcpImagePacket) Read((int)((IKmdTcpImagePacket)packet).ImageSize);
+            return packet;
+        }
+
+        public int Available { get { return client.Available; } }
+
+        public void Dispose() { client.Close(); }
     }
 
     /// <summary>A borderless form of one colour at a set place of the screen, so that captured pixels can be checked.</summary>

@@ -159,6 +159,9 @@ namespace komado
 
         private void Connect()
         {
+            // Manager hands the antenna to its caller only after this thread has started: give the caller
+            // the time to subscribe to CallbackEvent before CONNECT or ACTIVE_ERROR is raised.
+            Thread.Sleep(200);
             TcpClient client = new TcpClient();
             try
             {
