@@ -1,6 +1,7 @@
 // Stand-in for WMI's System.Management (which Mono leaves unimplemented), for the one query BeaconReceiver
 // makes: "select * from Win32_NetworkAdapterConfiguration where IPEnabled = True". It answers from this
-// machine's adapters that are up and have IPv4: "IPAddress" and "IPSubnet" as string arrays, IPv4 first.
+// machine's adapters that are not down and have IPv4: "IPAddress" and "IPSubnet" as string arrays of their IPv4
+// addresses and masks (loopback included: in a network namespace of its own it is the only adapter).
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;

@@ -71,6 +71,29 @@ namespace Komado.Tests
         }
     }
 
+    static class Yell
+    {
+        public static byte[] Datagram(string magic)
+        {
+            var stream = new MemoryStream();
+            stream.Write(Encoding.ASCII.GetBytes(magic), 0, 4);
+            stream.Write(new byte[] { 0, 0, 0, 28, 0, 0, 0, 100 }, 0, 8);
+            stream.Write(Guid.NewGuid().ToByteArray(), 0, 16);
+            return stream.ToArray();
+        }
+
+        /// <summary>Sends the datagram to the beacon on port until it tells of something: then it has bound its port.</summary>
+        public static T Until<T>(UdpClient yeller, byte[] datagram, int port, Inbox<T> told)
+        {
+            for (int i = 0; ; i++)
+            {
+                yeller.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+                try { return told.Take(1); }
+                catch (TimeoutException) { if (i == 20) throw; }
+            }
+        }
+    }
+
     /// <summary>A test-side TCP peer that speaks the wire format.</summary>
     sealed class RawPeer : IDisposable
     {

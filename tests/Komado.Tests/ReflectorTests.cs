@@ -73,22 +73,13 @@ namespace Komado.Tests
             }
         }
 
-        static byte[] Datagram(string magic)
-        {
-            var stream = new MemoryStream();
-            stream.Write(Encoding.ASCII.GetBytes(magic), 0, 4);
-            stream.Write(new byte[] { 0, 0, 0, 28, 0, 0, 0, 100 }, 0, 8);
-            stream.Write(Guid.NewGuid().ToByteArray(), 0, 16);
-            return stream.ToArray();
-        }
-
         [Fact]
         public void ReflectorBeaconRepliesToEachYeller()
         {
             var beacon = Reflector.Manager.MakeSenderBeacon(17103, Guid.NewGuid());
-            var found = new Inbox<IPAddress>();
+            var found = new Inbox<string>();
             var errors = new Inbox<BeaconErrorCause>();
-            beacon.FoundEvent += p => found.Add(p.Address);
+            beacon.FoundEvent += p => found.Add(p.Address.ToString());
             beacon.FoundErrorEvent += (cause, e) => errors.Add(cause);
             beacon.Start(10);
             try
@@ -97,23 +88,17 @@ namespace Komado.Tests
                 {
                     var to = new IPEndPoint(IPAddress.Loopback, 17103);
                     yeller.Client.ReceiveTimeout = 5000;
-                    yeller.Send(Datagram("KMDz"), 28, to);
-                    var yell = Datagram("KMDa");
-                    IPAddress address = null;
-                    for (int i = 0; i < 20 && address == null; i++) // until the beacon has bound its port
-                    {
-                        yeller.Send(yell, 28, to);
-                        try { address = found.Take(1); } catch (TimeoutException) { }
-                    }
-                    Assert.Equal(IPAddress.Loopback, address);
+                    Assert.Equal("127.0.0.1", Yell.Until(yeller, Yell.Datagram("KMDa"), 17103, found));
                     IPEndPoint from = null;
                     var reply = KmdUdpIamHere.FromStream(new MemoryStream(yeller.Receive(ref from)));
                     Assert.Equal(KmdUdpIamHere.Kind.Reply, reply.KindIdentity);
                     yeller.Receive(ref from); // again about a second later
 
-                    yeller.Send(Datagram("XXXX"), 28, to);
+                    using (var replier = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                        replier.Send(Yell.Datagram("KMDz"), 28, to);
+                    yeller.Send(Yell.Datagram("XXXX"), 28, to);
                     Assert.Equal(BeaconErrorCause.ErrorOfReceive, errors.Take());
-                    Assert.True(found.IsEmptyFor(500)); // the reply was no yell, the yeller is known
+                    Assert.True(found.IsEmptyFor(500)); // a reply is no yell
                 }
             }
             finally
