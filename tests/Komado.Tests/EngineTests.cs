@@ -134,6 +134,34 @@ namespace Komado.Tests
         }
 
         [Fact]
+        public void AHeaderOfAnotherKindClosesTheConnectionAndIsReported()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 17007);
+            listener.Start();
+            var reported = new Inbox<string>();
+            Manager.ThreadExceptionHandler report = reported.Add;
+            Manager.ThreadExceptionEvent += report;
+            try
+            {
+                using (var receiver = Manager.MakeKomadoReceiver(NetworkKind.TcpClient, new IPEndPoint(IPAddress.Loopback, 17007), Guid.NewGuid()))
+                using (var actual = listener.AcceptTcpClient())
+                {
+                    var events = Watch.Callbacks(receiver);
+                    var words = new uint[] { 0x6B6D6443, 40, 100, 0, 0, 0, 0, 0x78787878, 0, 0 };
+                    var header = words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).ToArray();
+                    actual.GetStream().Write(header, 0, header.Length);
+                    events.Take(c => c == CallbackCause.PEER_CLOSE);
+                    Assert.Contains("InvalidDataException", reported.Take());
+                }
+            }
+            finally
+            {
+                Manager.ThreadExceptionEvent -= report;
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void ReceiverGetsImagesThroughTheReflector()
         {
             var ep = new IPEndPoint(IPAddress.Loopback, 17005);
