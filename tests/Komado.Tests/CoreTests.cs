@@ -9,7 +9,7 @@ namespace Komado.Tests
 {
     public class CoreTests
     {
-        static MemoryStream Header(uint signature, uint kind)
+        internal static MemoryStream Header(uint signature, uint kind)
         {
             var words = new uint[] { signature, 40, 100, 0, 0, 0, 0, kind, 0, 0 };
             return new MemoryStream(words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).ToArray());

@@ -147,8 +147,7 @@ namespace Komado.Tests
                 using (var actual = listener.AcceptTcpClient())
                 {
                     var events = Watch.Callbacks(receiver);
-                    var words = new uint[] { 0x6B6D6443, 40, 100, 0, 0, 0, 0, 0x78787878, 0, 0 };
-                    var header = words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).ToArray();
+                    var header = CoreTests.Header(0x6B6D6443, 0x78787878).ToArray();
                     actual.GetStream().Write(header, 0, header.Length);
                     events.Take(c => c == CallbackCause.PEER_CLOSE);
                     Assert.Contains("InvalidDataException", reported.Take());

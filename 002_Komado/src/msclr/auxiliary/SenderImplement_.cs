@@ -92,7 +92,7 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 			catch (Exception)
 			{
-				capture = null;
+				// answered with an error below
 			}
 
 			if (capture == null)
