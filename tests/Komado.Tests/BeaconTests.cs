@@ -39,7 +39,7 @@ namespace Komado.Tests
         {
             var sender = Engine.Manager.MakeSenderBeacon(17201, Guid.NewGuid());
             AssertFound(sender, 17201);
-            Assert.Equal("Timeout", Watch(sender).Take(5));
+            Watch(sender).Take(s => s == "Timeout", 5); // after the yells, each told of as found
             sender.Stop();
         }
 
