@@ -12,5 +12,5 @@ if [ -z "$DISPLAY" ]; then
 fi
 rc=0
 "$@" || rc=$?
-[ -z "$xvfb" ] || kill $xvfb
+[ -z "$xvfb" ] || { kill $xvfb; wait $xvfb; }
 exit $rc' sh "$@"

@@ -76,7 +76,7 @@ namespace Komado.Tests
 
                 receiver.Dispose();
                 senderEvents.Take(c => c == CallbackCause.PEER_CLOSE);
-                Assert.False(sender.IsRunning());
+                Watch.Until(() => !sender.IsRunning());
             }
         }
 
@@ -103,7 +103,7 @@ namespace Komado.Tests
 
                 sender.Dispose();
                 receiverEvents.Take(c => c == CallbackCause.PEER_CLOSE);
-                Assert.False(receiver.IsRunning());
+                Watch.Until(() => !receiver.IsRunning());
             }
         }
     

@@ -48,6 +48,16 @@ namespace Komado.Tests
 
     static class Watch
     {
+        /// <summary>Waits until the condition holds: an antenna raises PEER_CLOSE before IsRunning turns false.</summary>
+        public static void Until(Func<bool> condition)
+        {
+            for (int i = 0; !condition(); i++)
+            {
+                Assert.True(i < 100, "the condition never held");
+                Thread.Sleep(100);
+            }
+        }
+
         public static Inbox<CallbackCause> Callbacks(IAntennaSender sender)
         {
             var inbox = new Inbox<CallbackCause>();
