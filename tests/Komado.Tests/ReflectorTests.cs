@@ -1,13 +1,9 @@
 using System;
-using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Quasalia.Komado.KomadoCore;
-using Quasalia.Komado.ReflectorCore;
 using Xunit;
 using Engine = Quasalia.Komado.KomadoEngine;
 using Reflector = Quasalia.Komado.KomadoReflector;
