@@ -236,7 +236,7 @@ namespace Quasalia.Komado.KomadoReflector
                             {
                                 peer.ReceiveAsync();
                             }
-                            catch (ObjectDisposedException)
+                            catch (Exception)
                             {
                                 closeList.Add(peer);
                             }
@@ -277,12 +277,12 @@ namespace Quasalia.Komado.KomadoReflector
                             c.ReceiveAsync();
                             peers.Add(c);
                         }
-                        catch (ObjectDisposedException) { }
+                        catch (Exception) { }
                     }
                 }
             }
 
-            if (acceptSuccess) entryPeers.ForEach(p => connectedHandler(this, p, true));
+            if (acceptSuccess) entryPeers.FindAll(peers.Contains).ForEach(p => connectedHandler(this, p, true));
             entryPeers.Clear();
 
             listener.BeginAcceptTcpClient(AcceptCallback, listener);
@@ -412,6 +412,7 @@ namespace Quasalia.Komado.KomadoReflector
                 catch
                 {
                     receiverJob = null;
+                    throw;
                 }
             }
 
