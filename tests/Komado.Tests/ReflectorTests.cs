@@ -95,6 +95,10 @@ namespace Komado.Tests
                     yeller.Send(Yell.Datagram("XXXX"), 28, to);
                     Assert.Equal(BeaconErrorCause.ErrorOfReceive, errors.Take());
                     Assert.True(found.IsEmptyFor(500)); // a reply is no yell
+
+                    for (int second = 0; second < 11; second++, Thread.Sleep(1000))
+                        yeller.Send(Yell.Datagram("KMDa"), 28, to);
+                    Assert.True(found.IsEmptyFor(500)); // a yeller that keeps yelling is found once, past its expiry
                 }
             }
             finally

@@ -91,6 +91,10 @@ namespace Quasalia.Komado.KomadoReflector
                                 this.receviedBeconPoints.Add(new BeaconPoint(source, DateTime.Now));
                                 pool.Add(source);
                             }
+                            else
+                            {
+                                this.receviedBeconPoints[i].ReceivedTime = DateTime.Now;
+                            }
                         }
 
                         foreach (var item in pool)
@@ -139,6 +143,10 @@ namespace Quasalia.Komado.KomadoReflector
 
                     this.ExpirePeer();
                 }
+            }
+            catch (Exception e)
+            {
+                foundErrorEvent(BeaconErrorCause.Exception, e);
             }
             finally
             {
