@@ -52,7 +52,7 @@ namespace Komado.Tests
         }
 
         [Fact]
-        public void BeaconsEndOnStrangeDatagramsAndTimeOutAlone()
+        public void BeaconsIgnoreStrangeDatagramsAndTimeOutAlone()
         {
             var lonely = Engine.Manager.MakeReceiverBeacon(17203, Guid.NewGuid());
             var lonelyTold = Watch(lonely);
@@ -67,11 +67,31 @@ namespace Komado.Tests
             receiver.Start(30);
             using (var stranger = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
-                Assert.Equal("Exception", Yell.Until(stranger, new byte[] { 0x4b, 0x4d, 0x44, 0x61 }, 17204, senderTold));
-                Assert.Equal("Exception", Yell.Until(stranger, Yell.Datagram("KMDq"), 17205, receiverTold));
+                var shortYell = new byte[] { 0x4b, 0x4d, 0x44, 0x61 };
+                Assert.Equal("127.0.0.1", Yell.Until(stranger, Yell.Datagram("KMDa"), 17204, senderTold, shortYell));
+                Assert.Equal("127.0.0.1", Yell.Until(stranger, Yell.Datagram("KMDz"), 17205, receiverTold, Yell.Datagram("KMDq")));
             }
             sender.Stop();
             receiver.Stop();
+        }
+
+        [Fact]
+        public void BeaconsTellOnceOfTheirPortInUse()
+        {
+            using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                holder.Bind(new IPEndPoint(IPAddress.Any, 17206));
+                foreach (var beacon in new[] { Engine.Manager.MakeSenderBeacon(17206, Guid.NewGuid()),
+                                               Engine.Manager.MakeReceiverBeacon(17206, Guid.NewGuid()),
+                                               Reflector.Manager.MakeSenderBeacon(17206, Guid.NewGuid()) })
+                {
+                    var told = Watch(beacon);
+                    beacon.Start(10);
+                    Assert.Equal("Exception", told.Take(5));
+                    Assert.True(told.IsEmptyFor(1000)); // not tried again
+                    beacon.Stop();
+                }
+            }
         }
     }
 }

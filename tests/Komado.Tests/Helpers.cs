@@ -92,11 +92,14 @@ namespace Komado.Tests
             return stream.ToArray();
         }
 
-        /// <summary>Sends the datagram to the beacon on port until it tells of something: then it has bound its port.</summary>
-        public static T Until<T>(UdpClient yeller, byte[] datagram, int port, Inbox<T> told)
+        /// <summary>Sends the datagram (after a stranger one, if given) to the beacon on port until it tells of something:
+        /// then it has bound its port.</summary>
+        public static T Until<T>(UdpClient yeller, byte[] datagram, int port, Inbox<T> told, byte[] strangerFirst = null)
         {
             for (int i = 0; ; i++)
             {
+                if (strangerFirst != null)
+                    yeller.Send(strangerFirst, strangerFirst.Length, new IPEndPoint(IPAddress.Loopback, port));
                 yeller.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
                 try { return told.Take(1); }
                 catch (TimeoutException) { if (i == 20) throw; }

@@ -112,7 +112,15 @@ namespace Quasalia.Komado.KomadoEngine
 
         protected CallingCardPacket DecodePacket( byte []bytes )
         {
-            CallingCardPacket packet = CallingCardPacket.FromBytes( bytes );
+            CallingCardPacket packet = null;
+            try
+            {
+                packet = CallingCardPacket.FromBytes( bytes );
+            }
+            catch( KomadoEngineException )
+            {
+                // 短い、または未知のデータグラムは無視する
+            }
             return packet;
         }
 

@@ -38,14 +38,15 @@ namespace Quasalia.Komado.KomadoEngine
         protected override void Run()
         {
             Debug.WriteLine("start of beacon sender");
-            IList<IPAddress> addressList = GetBroadcastAddress();
-            int timeoutOnce = 1000 / addressList.Count;          
-            UdpClient udp = new UdpClient(Port);
-            udp.Client.EnableBroadcast = true;
-            udp.Client.ReceiveTimeout = timeoutOnce;
+            UdpClient udp = null;
             IPEndPoint ep = null;
             try
             {
+                IList<IPAddress> addressList = GetBroadcastAddress();
+                int timeoutOnce = 1000 / addressList.Count;          
+                udp = new UdpClient(Port);
+                udp.Client.EnableBroadcast = true;
+                udp.Client.ReceiveTimeout = timeoutOnce;
                 int timeoutBeacon = this.Timeout;
                 LoopBufferAddress buf = new LoopBufferAddress(addressList, Port);
                 while (this.continueFlag.Test())
@@ -84,8 +85,8 @@ namespace Quasalia.Komado.KomadoEngine
 
                     if (null != recvBytes)
                     {
-                        CallingCardPacket packet = CallingCardPacket.FromBytes(recvBytes);
-                        if (CallingCardPacket.PacketKind.KMD_Z == packet.Kind)
+                        CallingCardPacket packet = DecodePacket(recvBytes);
+                        if (null != packet && CallingCardPacket.PacketKind.KMD_Z == packet.Kind)
                         {
                             raise_FoundEvent(new KomadoPoint(ep.Address));
                             break;
@@ -107,7 +108,8 @@ namespace Quasalia.Komado.KomadoEngine
             }
             finally
             {
-                udp.Close();
+                if (null != udp)
+                    udp.Close();
             }
 
             continueFlag.Set(false);

@@ -54,11 +54,12 @@ namespace Quasalia.Komado.KomadoEngine
 			{
 				Debug.WriteLine("start of beacon sender");
 				
-				UdpClient udpServer = new UdpClient( Port );
-				udpServer.Client.ReceiveTimeout = 1000;
+				UdpClient udpServer = null;
 				IPEndPoint remoteEP = null;
 				try
 				{
+					udpServer = new UdpClient( Port );
+					udpServer.Client.ReceiveTimeout = 1000;
 					byte[] kmdA = { 0x4b, 0x4d, 0x44, 0x61 };
 					byte[] kmdZ = { 0x4b, 0x4d, 0x44, 0x7a };
                     bool bAnswer = false;
@@ -93,7 +94,7 @@ namespace Quasalia.Komado.KomadoEngine
                         if (null != recvBytes)
 						{
                             CallingCardPacket packet = DecodePacket(recvBytes);
-                            if ( CallingCardPacket.PacketKind.KMD_A == packet.Kind )
+                            if ( null != packet && CallingCardPacket.PacketKind.KMD_A == packet.Kind )
 							{
 								Debug.WriteLine("Recv KMDa");
 
@@ -128,7 +129,8 @@ namespace Quasalia.Komado.KomadoEngine
 				}
 				finally
 				{
-					udpServer.Close();
+					if( null != udpServer )
+						udpServer.Close();
 				}
 				continueFlag.Set( false );
 				Debug.WriteLine("end of beacon sender");
