@@ -24,7 +24,9 @@ namespace Quasalia.Komado.KomadoEngine
             try
             {
                 ms = new MemoryStream(imageBytes);
-                return (Image.FromStream(ms));
+                Image image = Image.FromStream(ms);
+                ms = null; // イメージが生きている間はストリームを開いたままにする
+                return (image);
             }
             finally
             {
