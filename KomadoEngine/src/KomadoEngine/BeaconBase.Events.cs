@@ -5,12 +5,12 @@ namespace Quasalia.Komado.KomadoEngine
 {
     internal abstract partial class BeaconBase
     {
-        protected virtual void raise_FoundErrorEvent( BeaconErrorCause value0, Exception value1 )
+        protected virtual void raise_FoundErrorEvent( BeaconErrorCause cause, Exception e )
         {
             FoundPointErrorHandler eventHandler = null;
             eventHandler = this.FoundErrorEvent;
             if( null != eventHandler )
-                eventHandler(value0, value1);
+                eventHandler(cause, e);
         }
     }
 }

@@ -70,12 +70,12 @@ namespace Quasalia.Komado.KomadoEngine
 		}
 
         public virtual event FoundPointHandler FoundEvent;
-        protected virtual void raise_FoundEvent( KomadoPoint value0 )
+        protected virtual void raise_FoundEvent( KomadoPoint point )
         {
             FoundPointHandler eventHandler = null;
             eventHandler = this.FoundEvent;
             if( null != eventHandler )
-                eventHandler(value0);
+                eventHandler(point);
         }
 
         public virtual event FoundPointErrorHandler FoundErrorEvent;

@@ -9,7 +9,7 @@ namespace Quasalia.Komado.KomadoEngine
 {
 
 
-    /// <summary>Tranponder間で使われるパケットをエンコード及びデコードするクラス</summary>
+    /// <summary>Transponder間で使われるパケットをエンコード及びデコードするクラス</summary>
     class CallingCardPacket
     {
         //========================================================
@@ -138,9 +138,9 @@ namespace Quasalia.Komado.KomadoEngine
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(versionBytes);
 
-                uint nVesion = BitConverter.ToUInt32(versionBytes, 0);
-                ret.versionMajor = (int)(nVesion / 100);
-                ret.versionMinor = (int)nVesion - ret.versionMajor * 100;
+                uint nVersion = BitConverter.ToUInt32(versionBytes, 0);
+                ret.versionMajor = (int)(nVersion / 100);
+                ret.versionMinor = (int)nVersion - ret.versionMajor * 100;
 
                 uuidBytes = new byte[16];
                 ms.Read(uuidBytes, 0, uuidBytes.Length);

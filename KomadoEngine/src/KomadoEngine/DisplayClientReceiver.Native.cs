@@ -9,22 +9,22 @@ namespace Quasalia.Komado.KomadoEngine
 			m_address = address;
 			m_nPort = port;
 			m_listener = this;
-			m_plistener = WrapReceiverClientListener.Create(m_listener);
-			m_pReceiverClient = komado.KmdReceiverClient.Create(m_plistener, m_address, m_nPort);
+			m_pListener = WrapReceiverClientListener.Create(m_listener);
+			m_pReceiverClient = komado.KmdReceiverClient.Create(m_pListener, m_address, m_nPort);
 			m_receiverImplement = new ReceiverImplement((komado.IKmdReceiver*)m_pReceiverClient, sign);
 			m_pReceiverClient->receiver.Start();
 		}
 
-		protected virtual void raise_CallbackEvent(bool value0, CallbackCause value1, string value2)
+		protected virtual void raise_CallbackEvent(bool bSuccess, CallbackCause cause, string message)
 		{
-			KomadoCallbackHandler eventHandlerTemp = CallbackEvent_Event;
-			if (eventHandlerTemp != null)
+			KomadoCallbackHandler eventHandler = CallbackEvent_Event;
+			if (eventHandler != null)
 			{
-				eventHandlerTemp(value0, value1, value2);
+				eventHandler(bSuccess, cause, message);
 			}
 		}
 
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
 			if (m_pReceiverClient == null)
 			{
@@ -32,7 +32,7 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 			komado.KmdReceiverClient.Destroy(m_pReceiverClient);
 			m_pReceiverClient = null;
-			WrapReceiverClientListener.Destroy(m_plistener);
+			WrapReceiverClientListener.Destroy(m_pListener);
 			m_receiverImplement.Dispose();
 		}
 	}

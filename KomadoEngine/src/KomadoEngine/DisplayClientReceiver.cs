@@ -58,13 +58,13 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 		}
 
-		protected virtual void raise_ReceiveImageEvent(Image value0, Rectangle value1, Rectangle value2)
+		protected virtual void raise_ReceiveImageEvent(Image image, Rectangle renewalRect, Rectangle screenRect)
 		{
-			ReceiveImageHandler eventHandlerTemp = null;
-			eventHandlerTemp = ReceiveImageEvent_Event;
-			if (eventHandlerTemp != null)
+			ReceiveImageHandler eventHandler = null;
+			eventHandler = ReceiveImageEvent_Event;
+			if (eventHandler != null)
 			{
-				eventHandlerTemp(value0, value1, value2);
+				eventHandler(image, renewalRect, screenRect);
 			}
 
 		}
@@ -128,7 +128,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		private unsafe komado.KmdReceiverClient* m_pReceiverClient;
 
-		private unsafe WrapReceiverClientListener* m_plistener;
+		private unsafe WrapReceiverClientListener* m_pListener;
 
 		private Rectangle m_prevScreenRectangle;
 
@@ -140,7 +140,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if (b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 		}
 

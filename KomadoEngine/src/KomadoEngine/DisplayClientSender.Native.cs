@@ -14,16 +14,16 @@ namespace Quasalia.Komado.KomadoEngine
 			m_pSenderClient->Start();
 		}
 
-		protected virtual void raise_CallbackEvent(bool value0, CallbackCause value1, string value2)
+		protected virtual void raise_CallbackEvent(bool bSuccess, CallbackCause cause, string message)
 		{
-			KomadoCallbackHandler eventHandlerTemp = CallbackEvent_Event;
-			if (eventHandlerTemp != null)
+			KomadoCallbackHandler eventHandler = CallbackEvent_Event;
+			if (eventHandler != null)
 			{
-				eventHandlerTemp(value0, value1, value2);
+				eventHandler(bSuccess, cause, message);
 			}
 		}
 
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
 			if (m_pSenderClient == null)
 			{

@@ -109,7 +109,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if (b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 		}
 

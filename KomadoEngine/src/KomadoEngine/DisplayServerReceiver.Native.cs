@@ -9,28 +9,28 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			m_ep = ep;
 			m_pListener = WrapReceiverServerListener.Create(this);
-			m_pRecieverServer = komado.KmdReceiverServer.Create(m_pListener, m_ep);
-			m_receiverImpl = new ReceiverImplement((komado.IKmdReceiver*)m_pRecieverServer, sign);
-			m_pRecieverServer->receiver.Start();
+			m_pReceiverServer = komado.KmdReceiverServer.Create(m_pListener, m_ep);
+			m_receiverImpl = new ReceiverImplement((komado.IKmdReceiver*)m_pReceiverServer, sign);
+			m_pReceiverServer->receiver.Start();
 		}
 
-		protected virtual void raise_CallbackEvent(bool value0, CallbackCause value1, string value2)
+		protected virtual void raise_CallbackEvent(bool bSuccess, CallbackCause cause, string message)
 		{
-			KomadoCallbackHandler eventHandlerTemp = CallbackEvent_Event;
-			if (eventHandlerTemp != null)
+			KomadoCallbackHandler eventHandler = CallbackEvent_Event;
+			if (eventHandler != null)
 			{
-				eventHandlerTemp(value0, value1, value2);
+				eventHandler(bSuccess, cause, message);
 			}
 		}
 
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
-			if (m_pRecieverServer == null)
+			if (m_pReceiverServer == null)
 			{
 				return;
 			}
-			komado.KmdReceiverServer.Destroy(m_pRecieverServer);
-			m_pRecieverServer = null;
+			komado.KmdReceiverServer.Destroy(m_pReceiverServer);
+			m_pReceiverServer = null;
 			WrapReceiverServerListener.Destroy(m_pListener);
 			m_receiverImpl.Dispose();
 		}

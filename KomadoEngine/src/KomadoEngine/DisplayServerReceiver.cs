@@ -60,13 +60,13 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 		}
 
-		protected virtual void raise_ReceiveImageEvent(Image value0, Rectangle value1, Rectangle value2)
+		protected virtual void raise_ReceiveImageEvent(Image image, Rectangle renewalRect, Rectangle screenRect)
 		{
-			ReceiveImageHandler eventHandlerTemp = null;
-			eventHandlerTemp = ReceiveImageEvent_Event;
-			if (eventHandlerTemp != null)
+			ReceiveImageHandler eventHandler = null;
+			eventHandler = ReceiveImageEvent_Event;
+			if (eventHandler != null)
 			{
-				eventHandlerTemp(value0, value1, value2);
+				eventHandler(image, renewalRect, screenRect);
 			}
 
 		}
@@ -113,7 +113,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		private ReceiveImageHandler ReceiveImageEvent_Event;
 
-		private unsafe komado.KmdReceiverServer* m_pRecieverServer;
+		private unsafe komado.KmdReceiverServer* m_pReceiverServer;
 
 		private unsafe WrapReceiverServerListener* m_pListener;
 
@@ -129,7 +129,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if (b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 		}
 

@@ -16,14 +16,14 @@ namespace Quasalia.Komado.KomadoEngine
             m_pSenderServer->Start();
         }
 
-        protected virtual void raise_CallbackEvent(bool value0, CallbackCause value1, string value2)
+        protected virtual void raise_CallbackEvent(bool bSuccess, CallbackCause cause, string message)
         {
             KomadoCallbackHandler eventHandler = m_callback;
             if (null != eventHandler)
-                eventHandler(value0, value1, value2);
+                eventHandler(bSuccess, cause, message);
         }
 
-        private void destruct_Native()
+        private void ReleaseResources()
         {
             if (null == m_pSenderServer)
                 return;

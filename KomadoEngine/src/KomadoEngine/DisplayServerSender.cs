@@ -88,7 +88,7 @@ namespace Quasalia.Komado.KomadoEngine
         {
             if (b)
             {
-                destruct_Native();
+                ReleaseResources();
             }
         }
 

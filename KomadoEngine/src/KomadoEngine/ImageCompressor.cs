@@ -41,7 +41,7 @@ namespace Quasalia.Komado.KomadoEngine
 			IntPtr dst = new IntPtr(pDst);
 			Marshal.Copy(m_data, 0, dst, m_nSize);
 		}
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
 			m_data = null;
 		}
@@ -50,7 +50,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if (b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 		}
 

@@ -108,12 +108,12 @@ namespace Quasalia.Komado.KomadoEngine
 		//========================================================
 		/// <summary>privateメソッド</summary>
 		//========================================================
-        static protected void raise_ThreadExceptionEvent( string value0 )
+        static protected void raise_ThreadExceptionEvent( string message )
         {
             ThreadExceptionHandler eventHandler = null;
             eventHandler = ThreadExceptionEvent;
             if( null != eventHandler )
-                eventHandler(value0);
+                eventHandler(message);
         }
 		//--------------------------------------------------------
     }

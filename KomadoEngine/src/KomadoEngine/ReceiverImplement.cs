@@ -24,7 +24,7 @@ namespace Quasalia.Komado.KomadoEngine
             m_imageDecompressor= new ImageDecompressor();
 		}
 
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
 			IDisposable disposable = m_imageDecompressor as IDisposable;
 			if(disposable != null)
@@ -62,7 +62,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if (b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 		}
 

@@ -10,7 +10,7 @@ namespace Quasalia.Komado.KomadoEngine
 	internal class SenderImplement : IDisposable
 	{
 		private DesktopPhotographer m_photographer;
-		private ImageCompressor m_pCompressor;
+		private ImageCompressor m_compressor;
 
 		private Display m_captureDisplay;
 
@@ -23,10 +23,10 @@ namespace Quasalia.Komado.KomadoEngine
 			m_running = new Utils.InterlockedFlag();
 			this.signature = sign;
 			m_photographer = new DesktopPhotographer();
-			m_pCompressor = new ImageCompressor();
+			m_compressor = new ImageCompressor();
 		}
 
-		private void this_Dispose()
+		private void ReleaseResources()
 		{
 			IDisposable disposable;
 			IDisposable iDisposable = (IDisposable)m_photographer;
@@ -34,7 +34,7 @@ namespace Quasalia.Komado.KomadoEngine
 			{
 				iDisposable.Dispose();
 			}
-			disposable = m_pCompressor as IDisposable;
+			disposable = m_compressor as IDisposable;
 			if(disposable != null)
 			{
 				disposable.Dispose();
@@ -68,11 +68,11 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			get
 			{
-				return m_pCompressor.Quality;
+				return m_compressor.Quality;
 			}
 			set
 			{
-				m_pCompressor.Quality = value;
+				m_compressor.Quality = value;
 			}
 		}
 
@@ -104,7 +104,7 @@ namespace Quasalia.Komado.KomadoEngine
 			}
 
 			using (capture)
-			using (CompressedImage compressed = m_pCompressor.Convert(capture.Image, pCommand->codec))
+			using (CompressedImage compressed = m_compressor.Convert(capture.Image, pCommand->codec))
 			{
 				int nSize = sizeof(komado.ImageTransferHeader) + compressed.Size;
 				IntPtr buffer = Marshal.AllocHGlobal(nSize);
@@ -172,7 +172,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			if(b)
 			{
-				this_Dispose();
+				ReleaseResources();
 			}
 			
 		}

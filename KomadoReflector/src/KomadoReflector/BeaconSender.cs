@@ -42,7 +42,7 @@ namespace Quasalia.Komado.KomadoReflector
         private int port;
         private Guid uuid;
 
-        private List<BeaconPoint> receviedBeconPoints;
+        private List<BeaconPoint> receivedBeaconPoints;
         private Thread thread;
         private AutoResetEvent receivedSignal;
         private ManualResetEvent stopSignal;
@@ -55,7 +55,7 @@ namespace Quasalia.Komado.KomadoReflector
             this.port = (port == 0) ? KomadoSettings.DefaultUdpPort : port;
             this.uuid = uuid;
 
-            this.receviedBeconPoints = new List<BeaconPoint>();
+            this.receivedBeaconPoints = new List<BeaconPoint>();
             this.receivedSignal = new AutoResetEvent(false);
             this.stopSignal = new ManualResetEvent(false);
 
@@ -85,15 +85,15 @@ namespace Quasalia.Komado.KomadoReflector
 
                         lock (this)
                         {
-                            int i = this.receviedBeconPoints.FindIndex(p => p.EndPoint.Equals(source));
+                            int i = this.receivedBeaconPoints.FindIndex(p => p.EndPoint.Equals(source));
                             if (0 > i)
                             {
-                                this.receviedBeconPoints.Add(new BeaconPoint(source, DateTime.Now));
+                                this.receivedBeaconPoints.Add(new BeaconPoint(source, DateTime.Now));
                                 pool.Add(source);
                             }
                             else
                             {
-                                this.receviedBeconPoints[i].ReceivedTime = DateTime.Now;
+                                this.receivedBeaconPoints[i].ReceivedTime = DateTime.Now;
                             }
                         }
 
@@ -139,7 +139,7 @@ namespace Quasalia.Komado.KomadoReflector
                         }
                     }
 
-                    this.SendReplay(udp);
+                    this.SendReply(udp);
 
                     this.ExpirePeer();
                 }
@@ -164,7 +164,7 @@ namespace Quasalia.Komado.KomadoReflector
 
         }
 
-        private void SendReplay(UdpClient udp)
+        private void SendReply(UdpClient udp)
         {
             var item = KmdUdpIamHere.MakeReply(this.uuid);
             byte[] bin = new byte[KmdUdpIamHere.Size];
@@ -172,7 +172,7 @@ namespace Quasalia.Komado.KomadoReflector
 
             lock (this)
             {
-                foreach (var p in this.receviedBeconPoints)
+                foreach (var p in this.receivedBeaconPoints)
                 {
                     udp.Send(bin, bin.Length, p.EndPoint);
                 }
@@ -187,7 +187,7 @@ namespace Quasalia.Komado.KomadoReflector
 
             lock (this)
             {
-                this.receviedBeconPoints.RemoveAll(p => p.TestExpire(expire, now));
+                this.receivedBeaconPoints.RemoveAll(p => p.TestExpire(expire, now));
             }
         }
 

@@ -77,7 +77,7 @@ namespace Quasalia.Komado.KomadoReflector
             }
         }
 
-        #region Recive
+        #region Receive
 
         public BufferedReceiver()
         {
@@ -86,12 +86,12 @@ namespace Quasalia.Komado.KomadoReflector
         public IJob ReceiveAsync(Socket s, int requestSize, bool atOnce)
         {
             Job job = new Job(s, requestSize, atOnce);
-            s.BeginReceive(job.Buffer, 0, job.Buffer.Length, SocketFlags.None, new AsyncCallback(this.RecieveCallback), job);
+            s.BeginReceive(job.Buffer, 0, job.Buffer.Length, SocketFlags.None, new AsyncCallback(this.ReceiveCallback), job);
 
             return (job);
         }
 
-        public void RecieveCallback(IAsyncResult ar)
+        public void ReceiveCallback(IAsyncResult ar)
         {
             Job j = (Job)ar.AsyncState;
 
@@ -117,7 +117,7 @@ namespace Quasalia.Komado.KomadoReflector
                         }
                         else
                         {
-                            j.Socket.BeginReceive(j.Buffer, j.Position, j.Buffer.Length - j.Position, SocketFlags.None, new AsyncCallback(this.RecieveCallback), j);
+                            j.Socket.BeginReceive(j.Buffer, j.Position, j.Buffer.Length - j.Position, SocketFlags.None, new AsyncCallback(this.ReceiveCallback), j);
                         }
                     }
                 }

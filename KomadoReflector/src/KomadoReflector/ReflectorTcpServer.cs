@@ -157,7 +157,7 @@ namespace Quasalia.Komado.KomadoReflector
                     {
                         try
                         {
-                            peer.TcpClinet.Close();
+                            peer.TcpClient.Close();
                         }
                         catch { }
                     }
@@ -200,7 +200,7 @@ namespace Quasalia.Komado.KomadoReflector
                         bool expire = p.Expire();
                         if (expire)
                         {
-                            try { p.TcpClinet.Close(); }
+                            try { p.TcpClient.Close(); }
                             catch { }
                         }
                     }
@@ -257,7 +257,7 @@ namespace Quasalia.Komado.KomadoReflector
                 {
                     try
                     {
-                        p.TcpClinet.Close();
+                        p.TcpClient.Close();
                     }
                     catch { }
                 }
@@ -397,7 +397,7 @@ namespace Quasalia.Komado.KomadoReflector
                 return (DateTime.Now - latestTime).TotalSeconds > expireSecond;
             }
 
-            public TcpClient TcpClinet { get { return client; } }
+            public TcpClient TcpClient { get { return client; } }
 
             public bool Connected { get { return connected; } }
 
@@ -407,7 +407,7 @@ namespace Quasalia.Komado.KomadoReflector
             {
                 try
                 {
-                    receiverJob = receiver.ReceiveAsync(TcpClinet.Client, 1024, true);
+                    receiverJob = receiver.ReceiveAsync(TcpClient.Client, 1024, true);
                 }
                 catch
                 {

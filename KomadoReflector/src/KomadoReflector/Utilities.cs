@@ -45,8 +45,8 @@ namespace Quasalia.Komado.KomadoReflector
                 }
             }
 
-            long endPoisition = bufferStream.Position;
-            return ((int)(endPoisition - startPosition));
+            long endPosition = bufferStream.Position;
+            return ((int)(endPosition - startPosition));
         }
         #endregion
     }
