@@ -71,7 +71,7 @@ namespace Quasalia.Komado.KomadoEngine
                     }
                     catch (SocketException ex)
                     {
-                        if (10060 == ex.ErrorCode || 10054 == ex.ErrorCode)
+                        if ((int)SocketError.TimedOut == ex.ErrorCode || (int)SocketError.ConnectionReset == ex.ErrorCode)
                         {
                             //timeout
                         }

@@ -4,6 +4,7 @@ using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using Quasalia.Komado.KomadoCore;
 
 namespace Quasalia.Komado.KomadoEngine
 {
@@ -90,7 +91,7 @@ namespace Quasalia.Komado.KomadoEngine
 
             List<byte> list = new List<byte>();
             //datasize
-            bytesSize = BitConverter.GetBytes((int)28);
+            bytesSize = BitConverter.GetBytes(KmdUdpIamHere.Size);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(bytesSize);
 
@@ -112,7 +113,7 @@ namespace Quasalia.Komado.KomadoEngine
             byte[] versionBytes = null;
             byte[] uuidBytes = null;
             ret = new CallingCardPacket();
-            if (srcBytes.Length < 28)
+            if (srcBytes.Length < KmdUdpIamHere.Size)
                 throw new KomadoEngineException();
             ms = new MemoryStream(srcBytes);
             try

@@ -127,7 +127,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			byte[] uuid = null;
 			uuid = UuidUtility.Uuid2Array(signature.Uuid);
-			common->signature1 = 1802331203; //"kmdC"
+			common->signature1 = KmdBase.Signature;
 			common->headerSize = ulHeaderSize;
 			common->version = signature.MajorVersion * 100 + signature.MinorVersion;
 			IntPtr dst = new IntPtr(common->uuid);
@@ -137,7 +137,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		private unsafe void FillHostImageHeader(komado.ImageTransferHeader* header, Display display, komado.CodecType codecType, Rectangle rect, int nDataSize)
 		{
-			FillCommonHeader((komado.HeaderCommon*)header, 72u, 1768776039u);
+			FillCommonHeader((komado.HeaderCommon*)header, 72u, KmdBase.ImageKind);
 			header->sequence = 0;
 			header->encodeType = (uint)(codecType);
 			if (rect.Equals(Rectangle.Empty))  //Nullだった場合は,画面サイズになるように設定する.
@@ -163,7 +163,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		private unsafe void FillHostErrorHeader(komado.ErrorHeader* header, uint error1, uint error2)
 		{
-			FillCommonHeader((komado.HeaderCommon*)header, 40u, 1701999215u);
+			FillCommonHeader((komado.HeaderCommon*)header, 40u, KmdBase.ErrorKind);
 			header->errorCode1 = error1;
 			header->errorCode2 = error2;
 		}
