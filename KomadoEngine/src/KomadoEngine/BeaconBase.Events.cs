@@ -7,8 +7,7 @@ namespace Quasalia.Komado.KomadoEngine
     {
         protected virtual void raise_FoundErrorEvent( BeaconErrorCause cause, Exception e )
         {
-            FoundPointErrorHandler eventHandler = null;
-            eventHandler = this.FoundErrorEvent;
+            FoundPointErrorHandler eventHandler = this.FoundErrorEvent;
             if( null != eventHandler )
                 eventHandler(cause, e);
         }

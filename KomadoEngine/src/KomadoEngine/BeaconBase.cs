@@ -72,8 +72,7 @@ namespace Quasalia.Komado.KomadoEngine
         public virtual event FoundPointHandler FoundEvent;
         protected virtual void raise_FoundEvent( KomadoPoint point )
         {
-            FoundPointHandler eventHandler = null;
-            eventHandler = this.FoundEvent;
+            FoundPointHandler eventHandler = this.FoundEvent;
             if( null != eventHandler )
                 eventHandler(point);
         }
@@ -88,8 +87,7 @@ namespace Quasalia.Komado.KomadoEngine
         //
         protected void ResetTimer()
         {
-            DateTime now = DateTime.Now;
-            beginTime = now;
+            beginTime = DateTime.Now;
         }
 
         //
@@ -98,16 +96,12 @@ namespace Quasalia.Komado.KomadoEngine
         protected bool CheckToExpire()
         {
             TimeSpan span = DateTime.Now - beginTime;
-            bool b = ( span.TotalSeconds >= Timeout ) ? true : false;
-            return (b);
+            return span.TotalSeconds >= Timeout;
         }
 
         protected CallingCardPacket MakePacket( CallingCardPacket.PacketKind newKind )
         {
-            CallingCardPacket packet ;
-            Guid guid = signature.Uuid;
-            packet = CallingCardPacket.FromParams( newKind,signature.MajorVersion, signature.MinorVersion, guid ) ;
-            return packet;
+            return CallingCardPacket.FromParams( newKind, signature.MajorVersion, signature.MinorVersion, signature.Uuid );
         }
 
         protected CallingCardPacket DecodePacket( byte []bytes )

@@ -47,7 +47,6 @@ namespace Quasalia.Komado.KomadoEngine
                 udp = new UdpClient(Port);
                 udp.Client.EnableBroadcast = true;
                 udp.Client.ReceiveTimeout = timeoutOnce;
-                int timeoutBeacon = this.Timeout;
                 LoopBufferAddress buf = new LoopBufferAddress(addressList, Port);
                 while (this.continueFlag.Test())
                 {

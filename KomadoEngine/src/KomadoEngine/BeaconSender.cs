@@ -60,10 +60,7 @@ namespace Quasalia.Komado.KomadoEngine
 				{
 					udpServer = new UdpClient( Port );
 					udpServer.Client.ReceiveTimeout = 1000;
-					byte[] kmdA = { 0x4b, 0x4d, 0x44, 0x61 };
-					byte[] kmdZ = { 0x4b, 0x4d, 0x44, 0x7a };
                     bool bAnswer = false;
-					int timeoutBeacon = this.Timeout; 
 					while( continueFlag.Test() )
 					{
 						//UDPデータグラムをレシーブする

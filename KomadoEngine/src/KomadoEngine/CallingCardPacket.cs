@@ -71,7 +71,6 @@ namespace Quasalia.Komado.KomadoEngine
         /// <returns>符号化したバイト列</returns>
         public byte[] ToByteArray()
         {
-            byte[] bytesRet = null;
             byte[] bytesKMD = null;
 
             byte[] bytesSize = null;
@@ -99,8 +98,7 @@ namespace Quasalia.Komado.KomadoEngine
             list.AddRange(bytesSize);
             list.AddRange(bytesVersion);
             list.AddRange(UuidUtility.Uuid2Array(uuid));
-            bytesRet = list.ToArray();
-            return bytesRet;
+            return list.ToArray();
         }
 
         /// <summary>符号化したバイト列からCallingCardPacketインスタンスを取得します。</summary>
@@ -118,8 +116,7 @@ namespace Quasalia.Komado.KomadoEngine
             ms = new MemoryStream(srcBytes);
             try
             {
-                byte[] kmdBytes = null;
-                kmdBytes = new byte[4];
+                byte[] kmdBytes = new byte[4];
                 ms.Read(kmdBytes, 0, 4);
                 if (ArrayUtil.IsEqualBytes(bytesKmdA, kmdBytes))
                     ret.kind = PacketKind.KMD_A;
@@ -145,9 +142,8 @@ namespace Quasalia.Komado.KomadoEngine
 
                 uuidBytes = new byte[16];
                 ms.Read(uuidBytes, 0, uuidBytes.Length);
-                Guid uuid = UuidUtility.Array2Uuid(uuidBytes);
-                ret.uuid = uuid;
-                System.Diagnostics.Debug.WriteLine("UUID:" + ret.uuid.ToString());
+                ret.uuid = UuidUtility.Array2Uuid(uuidBytes);
+                Debug.WriteLine("UUID:" + ret.uuid.ToString());
             }
             finally
             {
@@ -160,8 +156,7 @@ namespace Quasalia.Komado.KomadoEngine
         /// <returns>作成したインスタンス</returns>
         public static CallingCardPacket FromParams(PacketKind newKind, int major, int minor, Guid newUuid)
         {
-            CallingCardPacket ret = null;
-            ret = new CallingCardPacket();
+            CallingCardPacket ret = new CallingCardPacket();
             ret.kind = newKind;
             ret.versionMajor = major;
             ret.versionMinor = minor;

@@ -39,11 +39,10 @@ namespace Quasalia.Komado.KomadoEngine
 			Rectangle clipRect = new Rectangle( 0, 0, displayRect.Width, displayRect.Height );
 
 			//転送範囲の幅と高さを計算し、クリップする
-			Rectangle temp = clipRect;
-			Rectangle rectRet = Rectangle.Intersect( requiredRect, temp );
+			Rectangle rectRet = Rectangle.Intersect( requiredRect, clipRect );
 			Rectangle ret;
 			if( Rectangle.Empty.Equals( rectRet ) )
-				ret = temp;
+				ret = clipRect;
 			else
 				ret = rectRet;
 
@@ -72,8 +71,7 @@ namespace Quasalia.Komado.KomadoEngine
             Point ptStart = new Point( 0, 0 );
             Size sz = TargetDisplay.CurrentResolution.Rect.Size;
             Rectangle desktopRect = new Rectangle(ptStart, sz);
-            CaptureImage image = Capture(desktopRect);
-			return( image );
+            return Capture(desktopRect);
 		}
 		//--------------------------------------------------------     
 

@@ -60,8 +60,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		protected virtual void raise_ReceiveImageEvent(Image image, Rectangle renewalRect, Rectangle screenRect)
 		{
-			ReceiveImageHandler eventHandler = null;
-			eventHandler = ReceiveImageEvent_Event;
+			ReceiveImageHandler eventHandler = ReceiveImageEvent_Event;
 			if (eventHandler != null)
 			{
 				eventHandler(image, renewalRect, screenRect);
@@ -73,9 +72,7 @@ namespace Quasalia.Komado.KomadoEngine
 		#region IReceiverClientEventReceiver implementation
 		public virtual unsafe bool OnReceive(komado.IReceiverArguments* packet)
 		{
-			DecompressedImage attachDat = null;
-
-			attachDat = m_receiverImplement.Decompress(packet);
+			DecompressedImage attachDat = m_receiverImplement.Decompress(packet);
 			if (attachDat.RenewalRect.Equals(Rectangle.Empty) == false)
 			{
 				//<<SCREEN CHANGE EVENT>> 

@@ -26,7 +26,7 @@ namespace Quasalia.Komado.KomadoEngine
 			set
 			{
 				m_senderImpl.Display = value;
-				raise_CallbackEvent(true, Quasalia.Komado.KomadoCore.CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
+				raise_CallbackEvent(true, CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
 			}
 		}
 
@@ -76,9 +76,9 @@ namespace Quasalia.Komado.KomadoEngine
 			{
 				//<<CONNECT EVENT>> 
 				m_senderImpl.SetRunningMode(true);
-				raise_CallbackEvent(bSuccess, Quasalia.Komado.KomadoCore.CallbackCause.CONNECT, "接続完了");
+				raise_CallbackEvent(bSuccess, CallbackCause.CONNECT, "接続完了");
 			}else{
-				raise_CallbackEvent(bSuccess, Quasalia.Komado.KomadoCore.CallbackCause.ACTIVE_ERROR, "接続エラー");
+				raise_CallbackEvent(bSuccess, CallbackCause.ACTIVE_ERROR, "接続エラー");
 			}
 
 			return true;
@@ -86,7 +86,7 @@ namespace Quasalia.Komado.KomadoEngine
 		public virtual bool OnTcpClientClose()
 		{
 			//<<PEER CLOSE EVENT>> 
-			raise_CallbackEvent(true, Quasalia.Komado.KomadoCore.CallbackCause.PEER_CLOSE, "切断完了");			
+			raise_CallbackEvent(true, CallbackCause.PEER_CLOSE, "切断完了");			
 			m_senderImpl.SetRunningMode(false);
 
 			return true;

@@ -62,8 +62,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		protected virtual void raise_ReceiveImageEvent(Image image, Rectangle renewalRect, Rectangle screenRect)
 		{
-			ReceiveImageHandler eventHandler = null;
-			eventHandler = ReceiveImageEvent_Event;
+			ReceiveImageHandler eventHandler = ReceiveImageEvent_Event;
 			if (eventHandler != null)
 			{
 				eventHandler(image, renewalRect, screenRect);
@@ -79,7 +78,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 			//<<SCREEN CHANGE EVENT>> 
 			if (!(m_prevScreenRectangle.Equals(info.ScreenRect))){
-				raise_CallbackEvent(true, Quasalia.Komado.KomadoCore.CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
+				raise_CallbackEvent(true, CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
 			}
 			m_prevScreenRectangle = info.ScreenRect;
 
@@ -96,7 +95,7 @@ namespace Quasalia.Komado.KomadoEngine
 		{
 			//<<CONNECT EVENT>> 
 			m_receiverImpl.SetRunningMode(true);
-			raise_CallbackEvent(true, Quasalia.Komado.KomadoCore.CallbackCause.CONNECT, "接続完了");
+			raise_CallbackEvent(true, CallbackCause.CONNECT, "接続完了");
 
 			return true;
 		}
@@ -104,7 +103,7 @@ namespace Quasalia.Komado.KomadoEngine
 		public virtual void OnTcpServerPeerClose()
 		{
 			//<<PEER CLOSE EVENT>> 
-			raise_CallbackEvent(true, Quasalia.Komado.KomadoCore.CallbackCause.PEER_CLOSE, "切断完了");			
+			raise_CallbackEvent(true, CallbackCause.PEER_CLOSE, "切断完了");			
 			m_receiverImpl.SetRunningMode(false);
 		}
 		#endregion

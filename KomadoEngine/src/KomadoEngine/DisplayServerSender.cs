@@ -17,20 +17,18 @@ namespace Quasalia.Komado.KomadoEngine
 
         public virtual bool IsRunning()
         {
-            bool success = m_senderImpl.IsRunning();
-            return success;
+            return m_senderImpl.IsRunning();
         }
 
         public virtual Display SelectedDisplay
         {
             get
             {
-                Display display = m_senderImpl.Display;
-                return display;
+                return m_senderImpl.Display;
             }
             set
             {
-                m_senderImpl.Display = (value);
+                m_senderImpl.Display = value;
                 raise_CallbackEvent(true, CallbackCause.SCREEN_CHANGE, "対象ディスプレイ変更");
             }
         }
@@ -39,8 +37,7 @@ namespace Quasalia.Komado.KomadoEngine
         {
             get
             {
-                int quality = m_senderImpl.Quality;
-                return quality;
+                return m_senderImpl.Quality;
             }
             set
             {
@@ -50,8 +47,7 @@ namespace Quasalia.Komado.KomadoEngine
 
         public virtual bool OnCommand(ISenderArguments* pCommand)
         {
-            bool retval = m_senderImpl.OnCommand(pCommand);
-            return retval;
+            return m_senderImpl.OnCommand(pCommand);
         }
 
         public virtual bool OnTcpServerAccept(sockaddr_in* addr)

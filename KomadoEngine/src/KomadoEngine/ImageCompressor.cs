@@ -71,13 +71,9 @@ namespace Quasalia.Komado.KomadoEngine
 
 		public CompressedImage Convert(Bitmap srcBitmap, komado.CodecType encode)
 		{
-			EncoderParameters param;
-			MemoryStream stream = null;
-			ImageFormat format = null;	
-
-			param = null;
-			stream = new MemoryStream();
-			format = Codec.GetKindOfCodec(encode);
+			EncoderParameters param = null;
+			MemoryStream stream = new MemoryStream();
+			ImageFormat format = Codec.GetKindOfCodec(encode);
 
 			if (format.Equals(ImageFormat.Jpeg))
 			{
@@ -91,8 +87,7 @@ namespace Quasalia.Komado.KomadoEngine
 			}else{
 				srcBitmap.Save(stream, format);
 			}
-			CompressedImage compressed = new CompressedImage(encode, (int)stream.Length, stream.GetBuffer());
-			return compressed;
+			return new CompressedImage(encode, (int)stream.Length, stream.GetBuffer());
 		}
 
 		public virtual int Quality
@@ -116,9 +111,7 @@ namespace Quasalia.Komado.KomadoEngine
 		/// <param name="format">イメージフォーマット</param>
 		private ImageCodecInfo GetEncoder(ImageFormat format)
 		{
-			ImageCodecInfo[] codecs=null;
-            
-			codecs = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
 
 			foreach(ImageCodecInfo codec in codecs)
 			{

@@ -15,11 +15,7 @@ namespace Quasalia.Komado.KomadoEngine
         {
             byte[] imageBytes = new byte[nSize];
             MemoryStream ms = null;
-            unsafe
-            {
-                IntPtr ptr = new IntPtr(pData);
-                System.Runtime.InteropServices.Marshal.Copy(ptr, imageBytes, 0, nSize);
-            }
+            Marshal.Copy(new IntPtr(pData), imageBytes, 0, nSize);
 
             try
             {

@@ -21,13 +21,11 @@ namespace Quasalia.Komado.KomadoEngine
 
         public IPEndPoint Next()
         {
-            IPAddress a = null;
-            a = address[n];
+            IPAddress a = address[n];
             ++n;
             if( n >= address.Count )
                 n = 0;
-            IPEndPoint ep = new IPEndPoint( a, port );
-            return(ep);
+            return new IPEndPoint( a, port );
         }
     }
 }

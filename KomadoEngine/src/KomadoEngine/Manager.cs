@@ -36,8 +36,7 @@ namespace Quasalia.Komado.KomadoEngine
 
         static public IDisplayManager MakeDisplayManager()
         {
-            IDisplayManager displayManager = new DisplayEnumerator();
-            return (displayManager);
+            return new DisplayEnumerator();
         }
 
         static public IAntennaSender MakeKomadoSender(NetworkKind k, IPEndPoint ep, Guid uuid, int nMaxClients)
@@ -73,16 +72,12 @@ namespace Quasalia.Komado.KomadoEngine
 
         static public IBeacon MakeSenderBeacon(int port, Guid uuid)
         {
-            IBeacon beacon;
-            beacon = new BeaconSender(port, CreateSignature(uuid));
-            return (beacon);
+            return new BeaconSender(port, CreateSignature(uuid));
         }
 
         static public IBeacon MakeReceiverBeacon(int port, Guid uuid)
         {
-            IBeacon beacon;
-            beacon = new BeaconReceiver(port, CreateSignature(uuid));
-            return (beacon);
+            return new BeaconReceiver(port, CreateSignature(uuid));
         }
 
 
@@ -91,17 +86,12 @@ namespace Quasalia.Komado.KomadoEngine
             if( uuid.Equals( Guid.Empty ) )
                 throw new KomadoEngineException();
 
-            string ver;
-            ver = ResourceLoader.GetInstance().GetString("KOMADO_COMMUNICATIONS_VERSION");
+            string ver = ResourceLoader.GetInstance().GetString("KOMADO_COMMUNICATIONS_VERSION");
             string[] splitVer = ver.Split('.');
-            Signature sig;
-            int nMajor = 0;
-            int nMinor = 0;
-            nMajor = int.Parse(splitVer[0]);
-            nMinor = int.Parse( splitVer[1] );
+            int nMajor = int.Parse(splitVer[0]);
+            int nMinor = int.Parse( splitVer[1] );
 
-            sig = new Signature( uuid, nMajor, nMinor ); 
-            return( sig );
+            return new Signature( uuid, nMajor, nMinor );
         }
 		//--------------------------------------------------------   
 
@@ -110,8 +100,7 @@ namespace Quasalia.Komado.KomadoEngine
 		//========================================================
         static protected void raise_ThreadExceptionEvent( string message )
         {
-            ThreadExceptionHandler eventHandler = null;
-            eventHandler = ThreadExceptionEvent;
+            ThreadExceptionHandler eventHandler = ThreadExceptionEvent;
             if( null != eventHandler )
                 eventHandler(message);
         }

@@ -25,28 +25,24 @@ namespace Quasalia.Komado.KomadoEngine
 		//========================================================
 		public string GetString( string s )
 		{
-            string str = (string)resourceManager.GetObject(s);
-			return (str);
+			return (string)resourceManager.GetObject(s);
 		}
 
         public int GetInt(string s )
         {
-            int nValue = int.Parse( GetString(s) );
-	        return( nValue );
+	        return int.Parse( GetString(s) );
         }
 
         public int[] GetIntArray(string s)
         {
-	        string []p = null;
 	        List<int> list = new List<int>();
 
-	        p = GetString(s).Split(',');
+	        string []p = GetString(s).Split(',');
 	        foreach( string z in p )
 	        {
 		        list.Add(int.Parse(z)); 
 	        }
-	        int []c = list.ToArray();
-	        return( c );
+	        return list.ToArray();
         }
         //--------------------------------------------------------
 		public static ResourceLoader GetInstance() { return instance; }

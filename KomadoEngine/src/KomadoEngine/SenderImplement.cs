@@ -29,7 +29,7 @@ namespace Quasalia.Komado.KomadoEngine
 		private void ReleaseResources()
 		{
 			IDisposable disposable;
-			IDisposable iDisposable = (IDisposable)m_photographer;
+			IDisposable iDisposable = m_photographer;
 			if (iDisposable != null)
 			{
 				iDisposable.Dispose();
@@ -125,8 +125,7 @@ namespace Quasalia.Komado.KomadoEngine
 
 		private unsafe void FillCommonHeader(komado.HeaderCommon* common, uint ulHeaderSize, uint ulDataKind)
 		{
-			byte[] uuid = null;
-			uuid = UuidUtility.Uuid2Array(signature.Uuid);
+			byte[] uuid = UuidUtility.Uuid2Array(signature.Uuid);
 			common->signature1 = KmdBase.Signature;
 			common->headerSize = ulHeaderSize;
 			common->version = signature.MajorVersion * 100 + signature.MinorVersion;

@@ -47,8 +47,7 @@ namespace Quasalia.Komado.KomadoEngine.Utils
             int nOldFlag = 0;
             Interlocked.Exchange(ref nOldFlag, m_nFlag);
 
-            bool b = (0 == nOldFlag) ? false : true;
-            return ( b );
+            return 0 != nOldFlag;
         }
         //--------------------------------------------------------
     }
