@@ -70,6 +70,36 @@ namespace Komado.Tests
         }
 
         [Fact]
+        public void AFailingReflectorLeavesNoSocketOpen()
+        {
+            var actual = new IPEndPoint(IPAddress.Loopback, 17104);
+            var reflector = Reflector.Manager.MakeReflectorServer();
+            var actualEvents = new Inbox<bool>();
+            reflector.ActualConnected += (r, ok) => actualEvents.Add(ok);
+            reflector.ActualDisconnected += (r, ok) => actualEvents.Add(ok);
+            reflector.Connected += (r, p, ok) => { throw new InvalidOperationException("a caller's handler fails"); };
+
+            int open = Directory.GetFiles("/proc/self/fd").Length;
+            for (int i = 0; i < 20; i++)
+            {
+                reflector.Start(actual, 17105, 1);
+                Assert.False(actualEvents.Take());
+            }
+            Assert.True(Directory.GetFiles("/proc/self/fd").Length < open + 10); // no socket kept by a failed connect
+
+            using (Engine.Manager.MakeKomadoSender(Engine.NetworkKind.TcpServer, actual, Guid.NewGuid(), 1))
+            {
+                reflector.Start(actual, 17105, 1);
+                Assert.True(actualEvents.Take());
+                using (var peer = new RawPeer(17105))
+                {
+                    Assert.False(actualEvents.Take()); // the loop ended in the handler's exception
+                    Assert.Throws<EndOfStreamException>(() => peer.Read(1));
+                }
+            }
+        }
+
+        [Fact]
         public void ReflectorBeaconRepliesToEachYeller()
         {
             var beacon = Reflector.Manager.MakeSenderBeacon(17103, Guid.NewGuid());

@@ -40,6 +40,7 @@ namespace Quasalia.Komado.KomadoReflector
             }
             catch (Exception e)
             {
+                tcpClient.Close();
                 connectedEvent(this, false, e);
                 return;
             }

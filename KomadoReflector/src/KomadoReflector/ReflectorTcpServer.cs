@@ -96,7 +96,8 @@ namespace Quasalia.Komado.KomadoReflector
             {
                 var list = new List<IPeer>();
 
-                peers.ForEach(p => list.Add(p));
+                lock (this)
+                    peers.ForEach(p => list.Add(p));
 
                 return list;
             }
@@ -150,7 +151,13 @@ namespace Quasalia.Komado.KomadoReflector
 
                     ExpirePeers();
                 }
-
+            }
+            catch (Exception)
+            {
+                bSuccess = false;
+            }
+            finally
+            {
                 foreach (var peer in peers)
                 {
                     lock (peer)
@@ -162,13 +169,7 @@ namespace Quasalia.Komado.KomadoReflector
                         catch { }
                     }
                 }
-            }
-            catch (Exception)
-            {
-                bSuccess = false;
-            }
-            finally
-            {
+
                 if (client != null)
                 {
                     try
