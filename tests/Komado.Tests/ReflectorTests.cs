@@ -51,6 +51,11 @@ namespace Komado.Tests
                     Thread.Sleep(300);
                     peer.Write(Get(uuid).Substring(20) + "\r\n");
                     Assert.Equal(8, ((IKmdTcpImagePacket)peer.ReadAnswer()).Right);
+                    peer.Write(Get(uuid) + "\r\n" + Get(uuid).Substring(0, 20)); // a command and the start of the next
+                    Thread.Sleep(300);
+                    peer.Write(Get(uuid).Substring(20) + "\r\n");
+                    Assert.IsAssignableFrom<IKmdTcpImagePacket>(peer.ReadAnswer());
+                    Assert.IsAssignableFrom<IKmdTcpImagePacket>(peer.ReadAnswer());
 
                     peer.Write("PUT " + uuid + "\r\n");
                     Thread.Sleep(300);

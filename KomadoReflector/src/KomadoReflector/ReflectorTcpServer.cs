@@ -432,7 +432,7 @@ namespace Quasalia.Komado.KomadoReflector
                 if (receiverJob == null) return null;
 
                 commandBuffer.Write(receiverJob.Buffer, 0, receiverJob.Size);
-                int index = Array.FindIndex<Byte>(commandBuffer.GetBuffer(), 0, (int)commandBuffer.Position, b => b == (byte)'\n');
+                int index = Array.FindLastIndex<Byte>(commandBuffer.GetBuffer(), (int)commandBuffer.Position - 1, (int)commandBuffer.Position, b => b == (byte)'\n');
 
                 if (index == -1) return null;
                 else if (index == 0)
@@ -449,12 +449,16 @@ namespace Quasalia.Komado.KomadoReflector
                     }
                 }
 
-                var cmd = KomadoCore.CommandMaker.FromBytes(commandBuffer.GetBuffer(), 0, (int)commandBuffer.Position);
+                // the newest whole line is the command; what follows it starts the next one
+                int start = Array.LastIndexOf<Byte>(commandBuffer.GetBuffer(), (byte)'\n', index - 1) + 1;
+                var cmd = KomadoCore.CommandMaker.FromBytes(commandBuffer.GetBuffer(), start, index + 1 - start);
 
                 if (cmd is GetCommand)
                     uuid = ((GetCommand)cmd).Uuid;
 
-                commandBuffer.Seek(0L, SeekOrigin.Begin);
+                int rest = (int)commandBuffer.Position - index - 1;
+                Buffer.BlockCopy(commandBuffer.GetBuffer(), index + 1, commandBuffer.GetBuffer(), 0, rest);
+                commandBuffer.Seek(rest, SeekOrigin.Begin);
                 latestCmd = cmd;
 
                 return cmd;
