@@ -145,7 +145,7 @@ namespace Quasalia.Komado.KomadoEngine
             {
                 try
                 {
-                    RunBeacon();
+                    Run();
                 }
                 catch (Exception)
                 {

@@ -11,9 +11,17 @@ namespace Quasalia.Komado.KomadoEngine
             Rectangle displayRect = TargetDisplay.CurrentResolution.Rect;
             Rectangle clipRect = ClipTransferRect(requiredRect, displayRect);
             Bitmap bitmap = new Bitmap(clipRect.Width, clipRect.Height, PixelFormat.Format24bppRgb);
-            using (Graphics g = Graphics.FromImage(bitmap))
+            try
             {
-                g.CopyFromScreen(displayRect.X + clipRect.X, displayRect.Y + clipRect.Y, 0, 0, clipRect.Size);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    g.CopyFromScreen(displayRect.X + clipRect.X, displayRect.Y + clipRect.Y, 0, 0, clipRect.Size);
+                }
+            }
+            catch
+            {
+                bitmap.Dispose();
+                throw;
             }
             return new CaptureImage(bitmap, clipRect);
         }

@@ -146,7 +146,7 @@ namespace komado
                 TcpClient client = m_tcpListener.AcceptTcpClient();
                 lock (m_connections)
                 {
-                    if (m_connections.Count >= m_nMaxClients)
+                    if (m_bClosed || m_connections.Count >= m_nMaxClients)
                     {
                         client.Close();
                         continue;
@@ -175,6 +175,11 @@ namespace komado
             }
             lock (m_connections)
             {
+                if (m_bClosed)
+                {
+                    client.Close(); // destroyed while this thread slept or connected
+                    return;
+                }
                 m_connections.Add(client);
             }
             Serve(client);
